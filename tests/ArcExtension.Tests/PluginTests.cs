@@ -142,5 +142,22 @@ namespace ArcExtension.Tests
                 "50,50\nL'objet séléctionné n'est pas une droite, une demi droite, une ligne ou une polyligne.\n" +
                 "Sélectionnez le premier segment: \n*Annuler*", output);
         }
+
+        [Fact]
+        public void TtptDrawsCirclesThroughThePointTouchingTheLineAndTheCircle()
+        {
+            string output = Run("LINE -20,0,0 20,0,0\nCIRCLE 0,10,0 2\n", "TTpT", "1,4", "5,0", "0,12");
+
+            double[][] circles = Printed(output, "CIRCLE").Skip(1).ToArray();
+            Assert.NotEmpty(circles);
+            foreach (double[] c in circles)
+            {
+                double r = c[3];
+                Assert.Equal(r, Math.Sqrt(Math.Pow(1 - c[0], 2) + Math.Pow(4 - c[1], 2)), Tol);
+                Assert.Equal(r, ToLine(c[0], c[1], new double[] { -20, 0, 20, 0 }), Tol);
+                double centres = Math.Sqrt(Math.Pow(c[0], 2) + Math.Pow(c[1] - 10, 2));
+                Assert.True(Math.Abs(centres - (r + 2)) < Tol || Math.Abs(centres - Math.Abs(r - 2)) < Tol);
+            }
+        }
     }
 }
