@@ -152,13 +152,15 @@ namespace Autodesk.AutoCAD.EditorInput
         private readonly Database database;
         private readonly TextReader input;
         private readonly TextWriter output;
+        private readonly bool echo;
         private bool lineStart = true;
 
-        internal Editor(Database database, TextReader input, TextWriter output)
+        internal Editor(Database database, TextReader input, TextWriter output, bool echo)
         {
             this.database = database;
             this.input = input;
             this.output = output;
+            this.echo = echo;
         }
 
         /// <summary>Nothing sets the user coordinate system here: it stays the world's.</summary>
@@ -204,8 +206,7 @@ namespace Autodesk.AutoCAD.EditorInput
             while (true)
             {
                 WriteMessage(message);
-                string answer = input.ReadLine()?.Trim();
-                WriteMessage(answer + "\n");
+                string answer = ReadAnswer();
                 if (answer == null) return new PromptPointResult(PromptStatus.Cancel);
                 if (answer.Length == 0)
                 {
@@ -218,6 +219,15 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (TryParsePoint(answer, out Point3d point)) return new PromptPointResult(PromptStatus.OK, point);
                 WriteMessage("\nPoint ou option requis.");
             }
+        }
+
+        /// <summary>A typed line, echoed where it comes from a file rather than a terminal; the end of input ends the line.</summary>
+        internal string ReadAnswer()
+        {
+            string answer = input.ReadLine()?.Trim();
+            if (echo || answer == null) WriteMessage(answer + "\n");
+            lineStart = true;
+            return answer;
         }
 
         internal static bool TryParsePoint(string text, out Point3d point)

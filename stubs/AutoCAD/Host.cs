@@ -29,18 +29,18 @@ namespace Autodesk.AutoCAD
             }
             using (StreamReader drawing = File.OpenText(args[1]))
             {
-                Run(args[0], drawing, Console.In, Console.Out);
+                Run(args[0], drawing, Console.In, Console.Out, Console.IsInputRedirected);
             }
         }
 
-        public static void Run(string pluginPath, TextReader drawing, TextReader input, TextWriter output)
+        public static void Run(string pluginPath, TextReader drawing, TextReader input, TextWriter output, bool echo = true)
         {
             Database database = new Database();
             for (string line; (line = drawing.ReadLine()) != null;)
             {
                 if (line.Trim().Length > 0) database.ModelSpace.AppendEntity(Parse(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)));
             }
-            Editor editor = new Editor(database, input, output);
+            Editor editor = new Editor(database, input, output, echo);
             Application.DocumentManager.MdiActiveDocument = new Document(database, editor);
 
             Assembly plugin = Assembly.LoadFrom(pluginPath);
@@ -56,8 +56,7 @@ namespace Autodesk.AutoCAD
             {
                 Application.RaiseIdle();
                 editor.WriteMessage("\nCommande: ");
-                string name = input.ReadLine()?.Trim();
-                editor.WriteMessage(name + "\n");
+                string name = editor.ReadAnswer();
                 if (name == null) break;
                 if (!commands.TryGetValue(name, out MethodInfo command))
                 {
