@@ -439,14 +439,21 @@ namespace Autodesk.AutoCAD.Geometry
         {
             double du = (curve1.EndParameter - curve1.StartParameter) / Steps;
             double dv = (curve2.EndParameter - curve2.StartParameter) / Steps;
+            Point2d[] along1 = new Point2d[Steps + 1];
+            Point2d[] along2 = new Point2d[Steps + 1];
+            for (int i = 0; i <= Steps; i++)
+            {
+                along1[i] = curve1.EvaluatePoint(curve1.StartParameter + i * du);
+                along2[i] = curve2.EvaluatePoint(curve2.StartParameter + i * dv);
+            }
             for (int i = 0; i < Steps; i++)
             {
-                Point2d a = curve1.EvaluatePoint(curve1.StartParameter + i * du);
-                Vector2d ab = a.GetVectorTo(curve1.EvaluatePoint(curve1.StartParameter + (i + 1) * du));
+                Point2d a = along1[i];
+                Vector2d ab = a.GetVectorTo(along1[i + 1]);
                 for (int j = 0; j < Steps; j++)
                 {
-                    Point2d c = curve2.EvaluatePoint(curve2.StartParameter + j * dv);
-                    Vector2d cd = c.GetVectorTo(curve2.EvaluatePoint(curve2.StartParameter + (j + 1) * dv));
+                    Point2d c = along2[j];
+                    Vector2d cd = c.GetVectorTo(along2[j + 1]);
                     double denominator = ab.CrossProduct(cd);
                     double s = a.GetVectorTo(c).CrossProduct(cd) / denominator;
                     double t = a.GetVectorTo(c).CrossProduct(ab) / denominator;
