@@ -218,6 +218,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get; } = new Vector3d(0, 0, 1);
         public double Elevation { get; }
         public int NumberOfVertices => Vertices.Count;
+        // Polylines here are open.
+        public double EndParam => Vertices.Count - 1;
 
         public Point3d GetPoint3dAt(int index) => new Point3d(Vertices[index].X, Vertices[index].Y, Elevation);
         public SegmentType GetSegmentType(int index) => Bulges[index] == 0 ? SegmentType.Line : SegmentType.Arc;

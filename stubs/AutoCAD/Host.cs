@@ -1,8 +1,6 @@
 // Stand-in for AutoCAD itself: a console that opens one drawing file, loads a plug-in DLL as
 // NETLOAD does, and plays the command line from standard input. At the end of input it prints the
-// drawing in the file's own format: one entity a line, points as x,y,z, angles in degrees.
-//   LINE start end | XLINE base direction | RAY base direction | CIRCLE center radius
-//   ARC center radius startAngle endAngle | PLINE x,y,bulge x,y,bulge ...
+// drawing in the file's own format, which the README gives.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -146,8 +146,11 @@ namespace ArcExtension.Tests
         [Fact]
         public void TtptDrawsCirclesThroughThePointTouchingTheLineAndTheCircle()
         {
-            string output = Run("LINE -20,0,0 20,0,0\nCIRCLE 0,10,0 2\n", "TTpT", "1,4", "5,0", "0,12");
+            // A cancel, then a circle picked as the line and a line as the circle: each is refused.
+            string output = Run("LINE -20,0,0 20,0,0\nCIRCLE 0,10,0 2\n",
+                "TTpT", "1,4", "", "TTpT", "1,4", "0,12", "5,0", "5,0", "0,12");
 
+            Assert.DoesNotContain("Exception", output);
             double[][] circles = Printed(output, "CIRCLE").Skip(1).ToArray();
             Assert.NotEmpty(circles);
             foreach (double[] c in circles)

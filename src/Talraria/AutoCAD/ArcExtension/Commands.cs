@@ -222,9 +222,9 @@ namespace Talraria.AutoCAD.ArcExtension
                     // PickedPoint is in UCS coordinates, so it is transformed to WCS before the
                     // closest-point search.
                     Point3d nearestPoint = pline.GetClosestPointTo(pt.TransformBy(UCS), false);
-                    // The integer part of the parameter at a point is the index of its segment. At
-                    // the last vertex of an open polyline this index has no following segment.
-                    int segment = (int) polyline.GetParameterAtPoint(nearestPoint);
+                    // The integer part of the parameter at a point is the index of its segment. The
+                    // last vertex of an open polyline starts none: the segment before it is taken.
+                    int segment = (int) Math.Min(polyline.GetParameterAtPoint(nearestPoint), polyline.EndParam - 1);
 
                     if (polyline.GetSegmentType(segment) != SegmentType.Line)
                     {
@@ -273,6 +273,8 @@ namespace Talraria.AutoCAD.ArcExtension
             Editor arc_ed = arc_doc.Editor;
 
             PromptPointResult PointPoint = arc_ed.GetPoint("\nPoint: ");
+            if (PointPoint.Status != PromptStatus.OK)
+                return;
             // Plane() is the WCS XY plane, so this command reads only world X and Y and ignores
             // the UCS.
             Point = PointPoint.Value.Convert2d(plane);
@@ -283,12 +285,24 @@ namespace Talraria.AutoCAD.ArcExtension
                     (BlockTableRecord) tr.GetObject(arc_doc.Database.CurrentSpaceId, OpenMode.ForWrite);
 
                 // Get the user line
-                ObjectId lineId = arc_ed.GetEntity("\nLine: ").ObjectId;
+                PromptEntityOptions lineOptions = new PromptEntityOptions("\nLine: ");
+                lineOptions.SetRejectMessage("\nL'objet sélectionné n'est pas une ligne.");
+                lineOptions.AddAllowedClass(typeof(Line), true);
+                PromptEntityResult lineResult = arc_ed.GetEntity(lineOptions);
+                if (lineResult.Status != PromptStatus.OK)
+                    return;
+                ObjectId lineId = lineResult.ObjectId;
                 Line line = (Line) lineId.GetObject(OpenMode.ForRead);
                 L1 = new Line2d(line.StartPoint.Convert2d(plane), line.EndPoint.Convert2d(plane));
 
                 // Get the user Circle
-                ObjectId circleId = arc_ed.GetEntity("\nCircle: ").ObjectId;
+                PromptEntityOptions circleOptions = new PromptEntityOptions("\nCircle: ");
+                circleOptions.SetRejectMessage("\nL'objet sélectionné n'est pas un cercle.");
+                circleOptions.AddAllowedClass(typeof(Circle), true);
+                PromptEntityResult circleResult = arc_ed.GetEntity(circleOptions);
+                if (circleResult.Status != PromptStatus.OK)
+                    return;
+                ObjectId circleId = circleResult.ObjectId;
                 Circle circle = (Circle) circleId.GetObject(OpenMode.ForRead);
                 Point2d pt = circle.Center.Convert2d(plane);
                 CA1 = new CircularArc2d(pt, circle.Radius);
