@@ -146,7 +146,7 @@ namespace ArcExtension.Tests
         [Fact]
         public void TtptDrawsCirclesThroughThePointTouchingTheLineAndTheCircle()
         {
-            // A cancel, then a circle picked as the line and a line as the circle: each is refused.
+            // A cancel ends it; then a circle picked as the line and a line as the circle are refused.
             string output = Run("LINE -20,0,0 20,0,0\nCIRCLE 0,10,0 2\n",
                 "TTpT", "1,4", "", "TTpT", "1,4", "0,12", "5,0", "5,0", "0,12");
 
