@@ -217,11 +217,9 @@ namespace Talraria.AutoCAD.ArcExtension
                         return false;
                     }
 
-                    Polyline pline = polyline;
-                    Point3d pt = userResult.PickedPoint;
                     // PickedPoint is in UCS coordinates, so it is transformed to WCS before the
                     // closest-point search.
-                    Point3d nearestPoint = pline.GetClosestPointTo(pt.TransformBy(UCS), false);
+                    Point3d nearestPoint = polyline.GetClosestPointTo(userResult.PickedPoint.TransformBy(UCS), false);
                     // The integer part of the parameter at a point is the index of its segment. The
                     // last vertex of an open polyline starts none: the segment before it is taken.
                     int segment = (int) Math.Min(polyline.GetParameterAtPoint(nearestPoint), polyline.EndParam - 1);
@@ -291,8 +289,7 @@ namespace Talraria.AutoCAD.ArcExtension
                 PromptEntityResult lineResult = arc_ed.GetEntity(lineOptions);
                 if (lineResult.Status != PromptStatus.OK)
                     return;
-                ObjectId lineId = lineResult.ObjectId;
-                Line line = (Line) lineId.GetObject(OpenMode.ForRead);
+                Line line = (Line) lineResult.ObjectId.GetObject(OpenMode.ForRead);
                 L1 = new Line2d(line.StartPoint.Convert2d(plane), line.EndPoint.Convert2d(plane));
 
                 // Get the user Circle
@@ -302,8 +299,7 @@ namespace Talraria.AutoCAD.ArcExtension
                 PromptEntityResult circleResult = arc_ed.GetEntity(circleOptions);
                 if (circleResult.Status != PromptStatus.OK)
                     return;
-                ObjectId circleId = circleResult.ObjectId;
-                Circle circle = (Circle) circleId.GetObject(OpenMode.ForRead);
+                Circle circle = (Circle) circleResult.ObjectId.GetObject(OpenMode.ForRead);
                 Point2d pt = circle.Center.Convert2d(plane);
                 CA1 = new CircularArc2d(pt, circle.Radius);
 
@@ -366,17 +362,15 @@ namespace Talraria.AutoCAD.ArcExtension
         {
             // The circle's radius is the distance from its centre to the picked point, so every
             // circle drawn passes through that point.
-            double az = Intersect.GetDistanceTo(pt);
+            double radius = Intersect.GetDistanceTo(pt);
             // Drawn at Z = 0 with a world Z normal, which matches the WCS plane used for the 2D
             // conversion.
             Point3d Center = new Point3d(Intersect.X, Intersect.Y, 0);
 
-            double radius = Intersect.GetDistanceTo(CA2D.Center);
-            double Rad = az;
             Circle cir = new Circle(
                 Center,
                 new Vector3d(0, 0, 1),
-                Rad);
+                radius);
 
             cir.SetDatabaseDefaults();
             curSpace.AppendEntity(cir);
