@@ -61,15 +61,15 @@ namespace Talraria.AutoCAD.ArcExtension
             // The geometry is solved in the 2D coordinates of the plane and mapped back to world
             // afterwards.
             Point2d pt = dragPt.Convert2d(plane);
-            CircularArc2d[] myArcs = GetTangentArcs(pt);
-            if (myArcs == null)
+            CircularArc2d[] arcs = GetTangentArcs(pt);
+            if (arcs == null)
             {
                 // With no solution the arc collapses to zero sweep instead of keeping a stale
                 // preview.
                 arc.StartAngle = arc.EndAngle = 0;
                 return true;
             }
-            CircularArc2d a = myArcs[index % myArcs.Length];
+            CircularArc2d a = arcs[index % arcs.Length];
             arc.Center = new Point3d(a.Center.X, a.Center.Y, 0)
                 .TransformBy(Matrix3d.PlaneToWorld(plane));
             // Radius is only assigned when positive, so a degenerate result keeps the previous

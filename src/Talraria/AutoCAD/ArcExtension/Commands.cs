@@ -258,7 +258,7 @@ namespace Talraria.AutoCAD.ArcExtension
         }
 
         [CommandMethod("TTpT", CommandFlags.Modal)]
-        public void OpInit()
+        public void TangentCircles()
         {
             double FocalOffset = 100;
 
@@ -267,26 +267,26 @@ namespace Talraria.AutoCAD.ArcExtension
             Line2d L1;
             CircularArc2d CA1;
 
-            Document arc_doc = Application.DocumentManager.MdiActiveDocument;
-            Editor arc_ed = arc_doc.Editor;
+            Document doc = Application.DocumentManager.MdiActiveDocument;
+            Editor ed = doc.Editor;
 
-            PromptPointResult PointPoint = arc_ed.GetPoint("\nPoint: ");
-            if (PointPoint.Status != PromptStatus.OK)
+            PromptPointResult pointResult = ed.GetPoint("\nPoint: ");
+            if (pointResult.Status != PromptStatus.OK)
                 return;
             // Plane() is the WCS XY plane, so this command reads only world X and Y and ignores
             // the UCS.
-            Point = PointPoint.Value.Convert2d(plane);
+            Point = pointResult.Value.Convert2d(plane);
 
-            using (Transaction tr = arc_doc.TransactionManager.StartTransaction())
+            using (Transaction tr = doc.TransactionManager.StartTransaction())
             {
                 BlockTableRecord curSpace =
-                    (BlockTableRecord) tr.GetObject(arc_doc.Database.CurrentSpaceId, OpenMode.ForWrite);
+                    (BlockTableRecord) tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite);
 
                 // Get the user line
                 PromptEntityOptions lineOptions = new PromptEntityOptions("\nLine: ");
                 lineOptions.SetRejectMessage("\nL'objet sélectionné n'est pas une ligne.");
                 lineOptions.AddAllowedClass(typeof(Line), true);
-                PromptEntityResult lineResult = arc_ed.GetEntity(lineOptions);
+                PromptEntityResult lineResult = ed.GetEntity(lineOptions);
                 if (lineResult.Status != PromptStatus.OK)
                     return;
                 Line line = (Line) lineResult.ObjectId.GetObject(OpenMode.ForRead);
@@ -296,7 +296,7 @@ namespace Talraria.AutoCAD.ArcExtension
                 PromptEntityOptions circleOptions = new PromptEntityOptions("\nCircle: ");
                 circleOptions.SetRejectMessage("\nL'objet sélectionné n'est pas un cercle.");
                 circleOptions.AddAllowedClass(typeof(Circle), true);
-                PromptEntityResult circleResult = arc_ed.GetEntity(circleOptions);
+                PromptEntityResult circleResult = ed.GetEntity(circleOptions);
                 if (circleResult.Status != PromptStatus.OK)
                     return;
                 Circle circle = (Circle) circleResult.ObjectId.GetObject(OpenMode.ForRead);
@@ -407,9 +407,9 @@ namespace Talraria.AutoCAD.ArcExtension
             // (FocOffset + 2*FVDist) from the directrix, so its distance from the focus equals
             // that too; with FocOffset 100 and FVDist 10 the half-width is sqrt(120*120 -
             // 100*100), about 66.3.
-            double Barelen = GenVal(FocOffset, FVDist * 2);
+            double BarLen = RightTriangleLeg(FocOffset, FVDist * 2);
             var LLinePt = Focus + FocOffsetV;
-            Vector2d barDist = (perpDir) * Barelen; // to get the leftn and right points
+            Vector2d barDist = (perpDir) * BarLen; // to get the leftn and right points
 
             var CntrlPoints = new Point2dCollection(3);
 
@@ -430,7 +430,7 @@ namespace Talraria.AutoCAD.ArcExtension
         /// whose other side is HtFromFocus. Both arguments are expected to be non-negative so the
         /// root is real.
         /// </summary>
-        public double GenVal(double HtFromFocus, double FocToDirectrix)
+        public double RightTriangleLeg(double HtFromFocus, double FocToDirectrix)
         {
             return Math.Sqrt((HtFromFocus + FocToDirectrix) * (HtFromFocus + FocToDirectrix) -
                              HtFromFocus * HtFromFocus);
