@@ -148,7 +148,7 @@ namespace Talraria.AutoCAD.ArcExtension
             // Get picked object id.
             ObjectId id = userResult.ObjectId;
 
-            // Get transformation matrix selectio coordinates.
+            // Get transformation matrix selection coordinates.
             Matrix3d UCS = ed.CurrentUserCoordinateSystem;
             Matrix3d WCS = UCS.Inverse();
 
@@ -161,7 +161,7 @@ namespace Talraria.AutoCAD.ArcExtension
                 if (id.ObjectClass == RXObject.GetClass(typeof(Xline)))
                 {
                     Xline xline = (Xline) tr.GetObject(id, OpenMode.ForRead);
-                    // Check that SCU wcs z = 0 and that the ray start point is on the UCS xy plane,
+                    // Check that SCU wcs z = 0 and that the xline base point is on the UCS xy plane,
 
                     if ((1e-10 < Math.Abs(xline.BasePoint.TransformBy(WCS).Z)) ||
                         (1e-10 < Math.Abs(xline.UnitDir.TransformBy(WCS).Z)))
@@ -401,7 +401,7 @@ namespace Talraria.AutoCAD.ArcExtension
             double FVDist = ls2d.Length;
             // Offsets along the vertex-to-focus direction, so the end points lie beyond the focus,
             // on the far side from the vertex.
-            Vector2d FocOffsetV = ls2d.Direction * (FocOffset);
+            Vector2d FocOffsetV = ls2d.Direction * FocOffset;
             Vector2d perpDir = ls2d.Direction.RotateBy(Math.PI / 2);
             // Half-width of the parabola at distance FocOffset from the focus. A point there is
             // (FocOffset + 2*FVDist) from the directrix, so its distance from the focus equals
@@ -409,7 +409,7 @@ namespace Talraria.AutoCAD.ArcExtension
             // 100*100), about 66.3.
             double BarLen = RightTriangleLeg(FocOffset, FVDist * 2);
             var LLinePt = Focus + FocOffsetV;
-            Vector2d barDist = (perpDir) * BarLen; // to get the leftn and right points
+            Vector2d barDist = perpDir * BarLen; // to get the left and right points
 
             var CntrlPoints = new Point2dCollection(3);
 
