@@ -339,7 +339,7 @@ namespace Talraria.AutoCAD.ArcExtension
                     {
                         Point2d Intersect = pc.GetIntersectionPoint(i);
 
-                        ProcessInt(Point, Intersect, CA1, tr, curSpace);
+                        ProcessInt(Point, Intersect, tr, curSpace);
                     }
                 }
 
@@ -349,7 +349,7 @@ namespace Talraria.AutoCAD.ArcExtension
                     for (int i = 0; i < pc.NumberOfIntersectionPoints; i++)
                     {
                         Point2d Intersect = pc.GetIntersectionPoint(i);
-                        ProcessInt(Point, Intersect, CA1, tr, curSpace);
+                        ProcessInt(Point, Intersect, tr, curSpace);
                     }
                 }
 
@@ -357,7 +357,7 @@ namespace Talraria.AutoCAD.ArcExtension
             }
         }
 
-        static void ProcessInt(Point2d pt, Point2d Intersect, CircularArc2d CA2D, Transaction tr,
+        static void ProcessInt(Point2d pt, Point2d Intersect, Transaction tr,
             BlockTableRecord curSpace)
         {
             // The circle's radius is the distance from its centre to the picked point, so every
